@@ -36,7 +36,7 @@ namespace DE.Tests
         }
 
         [Fact]
-        public void AddedBookAppearsWithItsTitleAndRemovedBookGoes()
+        public void AddedBookAppearsWithItsTitle()
         {
             DeviceLibraryVO library = PrimaryLibrary();
             int count = ModelUtils.GetBookCount();
@@ -47,11 +47,41 @@ namespace DE.Tests
             Assert.Equal(RECORD_TYPE.EPUB, book.Type);
             Assert.Equal(Path.Combine(Sdk.Library, "Alice in Wonderland.epub"), book.Path);
             Assert.Equal(count + 1, ModelUtils.GetBookCount());
+        }
+
+        [Fact]
+        public void RemovedBookLeavesTheListAndTheFolder()
+        {
+            DeviceLibraryVO library = PrimaryLibrary();
+            Assert.Equal(RET_CODE.SUCCESS, Add(library, Sdk.File("Removed.pdf", "%PDF-1.4")));
+            library.UpdateBookList();
+            BookRecordVO book = library.BookList.Single(b => b.Title == "Removed");
 
             MainDataProxy.Instance.RemoveBookRecord(library, book);
             library.UpdateBookList();
             Assert.DoesNotContain(book, library.BookList);
             Assert.False(File.Exists(book.Path));
+        }
+
+        [Fact]
+        public void CopyOntoATakenNameDuplicatesUnderAFreeNameOrReplaces()
+        {
+            DeviceLibraryVO library = PrimaryLibrary();
+            CopyDataProxy copy = MainDataProxy.Instance.CopyDataProxy;
+            BookRecordVO book = new BookRecordVO(Sdk.File("Copied.epub", "text"));
+            Assert.Equal(RET_CODE.SUCCESS, copy.CopyBook(book, library));
+            Assert.Equal(RET_CODE.RECORD_EXISTS, copy.CopyBook(book, library));
+
+            Assert.Equal(RET_CODE.SUCCESS, copy.CopyBookAsDuplicate(book, library));
+            Assert.Equal(RET_CODE.SUCCESS, copy.CopyBookAsDuplicate(book, library));
+            library.UpdateBookList();
+            Assert.Equal(new[] { "Copied", "Copied copy", "Copied copy copy" }, library.BookList.Select(b => b.Title).Where(t => t.StartsWith("Copied")).OrderBy(t => t));
+
+            BookRecordVO first = library.BookList.Single(b => b.Title == "Copied");
+            Assert.Equal(RET_CODE.SUCCESS, copy.ReplaceBook(book, library));
+            library.UpdateBookList();
+            Assert.DoesNotContain(first, library.BookList);
+            Assert.Single(library.BookList, b => b.Title == "Copied");
         }
 
         [Fact]
