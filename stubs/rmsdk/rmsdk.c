@@ -571,7 +571,8 @@ API int CALL libsync_sync(lib *h)
         if (!book_type(e->d_name) || find_rec(l, e->d_name)) continue;
         notify(OBJECTION_TO_AUTO_DOWNLOAD, &allow, NULL);
         char *from = join(cloud, e->d_name), *to = join(l->dir, e->d_name);
-        FILE *f = allow == 1 ? fopen(to, "wb") : NULL;
+        struct stat s;
+        FILE *f = allow == 1 && stat(to, &s) ? fopen(to, "wb") : NULL;
         if (f) {
             fclose(f);
             rec *r = add_rec(l, e->d_name);
