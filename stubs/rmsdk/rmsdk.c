@@ -546,17 +546,23 @@ API void CALL reader_close(reader *rd) { free(rd); }
 
 /* --- licence server: this stand-in never activates, so it always refuses --- */
 
+static int refuse(const char *request)
+{
+    notify(TRACE, (void *)request, NULL);
+    return USER_NOT_ACTIVATED;
+}
+
 API int CALL fulfillment_fulfill(lib *h, const char *acsm)
 {
     long n;
     char *d = slurp(acsm, &n);
-    int r = !d ? RET_ERROR : count(d, n, "fulfillmentToken") ? USER_NOT_ACTIVATED : INVALID_ACSM;
+    int r = !d ? RET_ERROR : count(d, n, "fulfillmentToken") ? refuse("fulfilment refused: not activated") : INVALID_ACSM;
     free(d);
     return r;
 }
 
-API int CALL drm_returnLoan(lib *h, rec *r) { return USER_NOT_ACTIVATED; }
-API int CALL drm_activateDevice(dev *v) { return USER_NOT_ACTIVATED; }
+API int CALL drm_returnLoan(lib *h, rec *r) { return refuse("loan return refused: not activated"); }
+API int CALL drm_activateDevice(dev *v) { return refuse("device activation refused: no activation here"); }
 
 /* --- cloud: downloads the books of the cloud folder that the library lacks, when allowed --- */
 
@@ -571,15 +577,23 @@ API int CALL libsync_sync(lib *h)
         if (!book_type(e->d_name) || find_rec(l, e->d_name)) continue;
         notify(OBJECTION_TO_AUTO_DOWNLOAD, &allow, NULL);
         char *from = join(cloud, e->d_name), *to = join(l->dir, e->d_name);
-        struct stat s;
-        FILE *f = allow == 1 && stat(to, &s) ? fopen(to, "wb") : NULL;
+        struct stat existing;
+        FILE *f = allow == 1 && stat(to, &existing) ? fopen(to, "wb") : NULL;
         if (f) {
             fclose(f);
             rec *r = add_rec(l, e->d_name);
             libsync_rec s = { l, r };
             notify(RECORD_ADDED, l, r);
             notify(DWNLD_START, &s, NULL);
-            notify(copy_file(from, to, &s) ? DWNLD_END : DWNLD_ERROR, &s, NULL);
+            int ok = copy_file(from, to, &s);
+            if (ok && file_protection(to, r->type) == USER_NOT_ACTIVATED) {
+                /* a licensed book's licence can't be written without an activation */
+                double written = 0;
+                notify(LICWRITE_PROGRESS, &s, &written);
+                ok = 0;
+            }
+            notify(ok ? DWNLD_END : DWNLD_ERROR, &s, NULL);
+            if (ok) notify(THUMBNAIL_CHANGED, l, r);
         }
         free(from);
         free(to);
