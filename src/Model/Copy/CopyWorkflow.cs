@@ -74,8 +74,10 @@ namespace DE.Model.Copy {
 
         private void CopyNext() {
             if (isCanceled || _index == _books.Count) {
-                if (_errors.Count > 0)
+                if (_errors.Count > 0) {
+                    _dialog.CopyErrorDialog.TitleText.Text = CopyRes.STR_COPY_ERROR;
                     _dialog.ShowCopyErrorDialog(_errors);
+                }
                 else
                     CloseCopyWorkflow();
                 return;
@@ -96,6 +98,8 @@ namespace DE.Model.Copy {
             RET_CODE ret = activation != RET_CODE.SUCCESS ? activation : MainDataProxy.Instance.CopyDataProxy.CopyBook(book, _target);
             if (ret == RET_CODE.RECORD_EXISTS && _choiceForAll == null) {
                 // The duplicate page's Next resumes through SkipCopy, DuplicateCopy or ReplaceCopy.
+                _dialog.CopyDuplicateDialog.TitleText.Text = SystemDialogRes.STR_ADDEXISTBOOK_TITLE;
+                _dialog.CopyDuplicateDialog.DescriptionText.Text = string.Format(SystemDialogRes.STR_ADDEXISTBOOK_CONTENT, book.Title);
                 _dialog.ShowCopyDuplicateDialog();
                 return;
             }
