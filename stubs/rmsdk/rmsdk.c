@@ -7,7 +7,8 @@
  *                  with one partition, whose library is that sub-folder; a thread watches it
  *   reader         opens a book and counts its pages; it draws nothing
  *   licence server fulfilment, loan return and device activation always refuse: nothing here
- *                  is ever activated, so licensed books are refused too
+ *                  is ever activated, so licensed books are refused too; a licensed book file
+ *                  that holds the word "loan" is a loan, on its library's borrowed tag
  *   cloud          books in RMSDK_CLOUD (default ~/DE/Cloud) that a library lacks are downloaded
  * Strings cross as UTF-8; a getter writes at most *size bytes and sets *size to the whole length.
  */
@@ -199,6 +200,16 @@ static int file_protection(const char *path, int type)
     return r;
 }
 
+/* a licensed book whose file also holds the word "loan" is a loan: it goes on the borrowed tag */
+static int is_loan(const char *path, int type)
+{
+    long n;
+    char *d = slurp(path, &n);
+    int r = d && protection(d, n, type) == USER_NOT_ACTIVATED && count(d, n, "loan");
+    free(d);
+    return r;
+}
+
 static int same_file(const char *a, const char *b)
 {
 #ifdef _WIN32
@@ -310,7 +321,10 @@ static int scan(lib *l)
     struct dirent *e;
     if (!d) return 0;
     while ((e = readdir(d)))
-        if (book_type(e->d_name) && !find_rec(l, e->d_name)) add_rec(l, e->d_name);
+        if (book_type(e->d_name) && !find_rec(l, e->d_name)) {
+            rec *r = add_rec(l, e->d_name);
+            if (is_loan(r->path, r->type)) PUSH(l->borrowed.m, l->borrowed.nm, r);
+        }
     closedir(d);
     return 1;
 }
@@ -586,6 +600,7 @@ API int CALL libsync_sync(lib *h)
             notify(RECORD_ADDED, l, r);
             notify(DWNLD_START, &s, NULL);
             int ok = copy_file(from, to, &s);
+            if (is_loan(to, r->type)) tag_addRecord(l, &l->borrowed, r);
             if (ok && file_protection(to, r->type) == USER_NOT_ACTIVATED) {
                 /* a licensed book's licence can't be written without an activation */
                 double written = 0;

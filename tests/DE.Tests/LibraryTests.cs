@@ -98,6 +98,19 @@ namespace DE.Tests
         }
 
         [Fact]
+        public void LoanFoundInTheFolderIsBorrowedAndItsReturnRefused()
+        {
+            File.WriteAllText(Path.Combine(Sdk.Library, "Loan.epub"), "PK META-INF/rights.xml loan");
+            File.WriteAllText(Path.Combine(Sdk.Library, "Bought.epub"), "PK META-INF/rights.xml");
+            DeviceLibraryVO library = PrimaryLibrary();
+            BookRecordVO loan = library.BookList.Single(b => b.Title == "Loan");
+            Assert.True(loan.IsBorrowed);
+            Assert.True(loan.IsPermissionError);
+            Assert.Equal(RET_CODE.RET_RECORD_CORE_USER_NOT_ACTIVATED, MainDataProxy.Instance.DRMDataProxy.ReturnLoan(loan));
+            Assert.False(library.BookList.Single(b => b.Title == "Bought").IsBorrowed);
+        }
+
+        [Fact]
         public void BookshelfIsAddedFilledRenamedAndRemoved()
         {
             DeviceLibraryVO library = PrimaryLibrary();
