@@ -7,7 +7,6 @@ namespace DE.Model
 {
     using DE.Model.VO;
     using DE.Model.Utils;
-    using DE.LocalResources;
 
     /// <summary>
     /// Adds a book of one library to another; the SDK copies the file into the target's folder.
@@ -23,18 +22,13 @@ namespace DE.Model
         }
 
         /// <summary>
-        /// Copies the file into the target's folder under the first free name, with the copy
-        /// suffix before the extension, and registers it there.
+        /// Copies the file into the target's folder under the first free name, and registers it
+        /// there.
         /// </summary>
         public RET_CODE CopyBookAsDuplicate(BookRecordVO book, DeviceLibraryVO target)
         {
             string libPath = ModelUtils.GetRawPath(ModelUtils.GetMutableString((byte[] buffer, ref uint size) => RMSDK_API.library_getDocumentFolderURL(target.Handle, buffer, ref size)));
-            string extension = Path.GetExtension(book.Path);
-            string targetPath = libPath + ModelUtils.GetFileName(book.Path);
-            while (ModelUtils.CheckFileExist(targetPath))
-            {
-                targetPath = targetPath.Substring(0, targetPath.Length - extension.Length) + ModelRes.STR_COPYFILESUFFIX + extension;
-            }
+            string targetPath = ModelUtils.GetFreeBookPath(book.Path, libPath);
             try
             {
                 File.Copy(book.Path, targetPath, false);

@@ -359,19 +359,7 @@ namespace DE.Model
         public string CopyBookToLibrary(string bookPath)
         {
             string libPath = ModelUtils.GetRawPath(ModelUtils.GetMutableString((byte[] buffer, ref uint size) => RMSDK_API.library_getDocumentFolderURL(GetPrimaryLibrary().Handle, buffer, ref size)));
-            // Extension length including the dot: ".epub" is 5, any other type is treated as
-            // ".pdf" with 4.
-            int typeLenth = ModelUtils.GetBookType(bookPath) == RECORD_TYPE.EPUB ? 5 : 4;
-            string namePostfix = bookPath.Substring(bookPath.Length - typeLenth, typeLenth);
-            string targetPath = libPath + ModelUtils.GetFileName(bookPath);
-            // Each clash inserts the copy suffix before the extension again, so with suffix "
-            // copy", "a.pdf" becomes "a copy.pdf", then "a copy copy.pdf", until a free name is
-            // found.
-            while (ModelUtils.CheckFileExist(targetPath))
-            {
-                targetPath = targetPath.Substring(0, targetPath.Length - typeLenth) +
-                    ModelRes.STR_COPYFILESUFFIX + namePostfix;
-            }
+            string targetPath = ModelUtils.GetFreeBookPath(bookPath, libPath);
             try
             {
                 // overwrite is false, so a file created between the check and the copy makes the

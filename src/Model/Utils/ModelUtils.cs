@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
+using DE.LocalResources;
+
 namespace DE.Model.Utils
 {
     public enum FILE_TYPE
@@ -90,6 +92,27 @@ namespace DE.Model.Utils
         public static bool CheckFileExist(string path)
         {
             return File.Exists(path);
+        }
+
+        /// <summary>
+        /// The book's path in libPath under the first free name.
+        /// </summary>
+        public static string GetFreeBookPath(string bookPath, string libPath)
+        {
+            // Extension length including the dot: ".epub" is 5, any other type is treated as
+            // ".pdf" with 4.
+            int typeLenth = GetBookType(bookPath) == RECORD_TYPE.EPUB ? 5 : 4;
+            string namePostfix = bookPath.Substring(bookPath.Length - typeLenth, typeLenth);
+            string targetPath = libPath + GetFileName(bookPath);
+            // Each clash inserts the copy suffix before the extension again, so with suffix "
+            // copy", "a.pdf" becomes "a copy.pdf", then "a copy copy.pdf", until a free name is
+            // found.
+            while (CheckFileExist(targetPath))
+            {
+                targetPath = targetPath.Substring(0, targetPath.Length - typeLenth) +
+                    ModelRes.STR_COPYFILESUFFIX + namePostfix;
+            }
+            return targetPath;
         }
 
         /// <summary>
