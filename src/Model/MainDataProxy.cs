@@ -200,7 +200,7 @@ namespace DE.Model
             // Passing 0 asks the SDK to load the library; the handle returned here is discarded
             // because the LIBRARY_LOADED callback delivers it and registers the DeviceLibraryVO.
             RET_CODE ret = RMSDK_API.library_load(0, ref libHandle);
-            return ret != RET_CODE.SUCCESS ? false : true;
+            return ret == RET_CODE.SUCCESS;
         }
 
         /// <summary>
@@ -450,7 +450,7 @@ namespace DE.Model
                         }
                         else
                         {
-                            DeviceLibraryVO libraryVo = MainDataProxy.Instance.ApplicationVO.FindDeviceLibrary(libHandle);
+                            DeviceLibraryVO libraryVo = ApplicationVO.FindDeviceLibrary(libHandle);
                             libraryVo.UpdateBookList();
                         }
                         
@@ -529,7 +529,6 @@ namespace DE.Model
                         DeviceLibraryVO libraryVo = ApplicationVO.FindDeviceLibrary(libHandle);
                         IntPtr recordHandle = param2;
                         BookRecordVO book = libraryVo.FindBookRecord(recordHandle);
-                        libraryVo = ApplicationVO.FindDeviceLibrary(libHandle);
 
                         //PLEASE HAVE CODE ONLY FOR TAG UPDATE IN THIS BLOCK BECAUSE THIS IS ALSO CALLED WHEN WE CONVERT A BOOK
                         libraryVo.UpdateBookTagList(book);

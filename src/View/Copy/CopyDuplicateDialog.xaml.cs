@@ -17,7 +17,7 @@ namespace DE.View.Copy {
 
         public void Next(CopyWorkflow cw) {
             // An indeterminate (null) check box counts as apply to all.
-            bool ApplyToAll = CBForAll.IsChecked == null || (bool)CBForAll.IsChecked ? true : false;
+            bool ApplyToAll = CBForAll.IsChecked == null || (bool)CBForAll.IsChecked;
             // If no radio button is checked, no workflow method is called.
             if (RBDuplicate.IsChecked != null && (bool)RBDuplicate.IsChecked) {
                 cw.DuplicateCopy(ApplyToAll);
