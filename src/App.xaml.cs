@@ -134,15 +134,15 @@ namespace DE
 
 		private void HandleStartUpArgs(string[] Args)
 		{
-			string StartupBooks = "";
+			string StartupBook = "";
 			string BookToOpen = "";
 
 			for (int i = 0; i < Args.Length; i++)
 			{
-				StartupBooks = Args[i];
+				StartupBook = Args[i];
 
 				// acsm file
-				if (ModelUtils.GetFileType(StartupBooks) == FILE_TYPE.ACSM)
+				if (ModelUtils.GetFileType(StartupBook) == FILE_TYPE.ACSM)
 				{
 					int windowCnt = 1;
 					// Application.Windows is read on the dispatcher thread. A voucher is kept only
@@ -155,14 +155,14 @@ namespace DE
 							windowCnt = Application.Current.Windows.Count;
 							}
 						));
-					if (windowCnt == 1 || window.fnames.Count > 0) window.fnames.Add(StartupBooks);
+					if (windowCnt == 1 || window.fnames.Count > 0) window.fnames.Add(StartupBook);
 				}
 				
 				// book file
-				else if (ModelUtils.GetFileType(StartupBooks) == FILE_TYPE.EPUB ||
-						 ModelUtils.GetFileType(StartupBooks) == FILE_TYPE.PDF)
+				else if (ModelUtils.GetFileType(StartupBook) == FILE_TYPE.EPUB ||
+						 ModelUtils.GetFileType(StartupBook) == FILE_TYPE.PDF)
 				{
-					BookToOpen = StartupBooks;
+					BookToOpen = StartupBook;
 				}
 			}
 

@@ -320,9 +320,9 @@ namespace DE.Model
         /// </summary>
         public DeviceLibraryVO GetPrimaryLibrary()
         {
-            foreach (DeviceLibraryVO dict in ApplicationVO.DeviceLibraryList)
+            foreach (DeviceLibraryVO library in ApplicationVO.DeviceLibraryList)
             {
-                if (dict.Name == null) return dict;
+                if (library.Name == null) return library;
             }
             return ApplicationVO.DeviceLibraryList[0];
         }
@@ -667,7 +667,7 @@ namespace DE.Model
                         {
                             String devName = ModelUtils.GetMutableString((byte[] buffer, ref uint size) => RMSDK_API.partition_getPartitionName(param1, buffer, ref size));
                             String rootUrl = ModelUtils.GetMutableString((byte[] buffer, ref uint size) => RMSDK_API.partition_getRootURL(param1, buffer, ref size));
-                            String partitonPath = ModelUtils.GetMutableString((byte[] buffer, ref uint size) => RMSDK_API.partition_getPartitionType(param1, buffer, ref size));
+                            String partitionType = ModelUtils.GetMutableString((byte[] buffer, ref uint size) => RMSDK_API.partition_getPartitionType(param1, buffer, ref size));
                             IntPtr dev = RMSDK_API.partition_getDevice(param1);
                             // Falls back from partition name to device name, then to a localised
                             // "unknown".
@@ -869,7 +869,7 @@ namespace DE.Model
             while (partitionHandle != IntPtr.Zero)
             {
                 String devName = ModelUtils.GetMutableString((byte[] buffer, ref uint size) => RMSDK_API.partition_getPartitionName(partitionHandle, buffer, ref size));
-                String partitonPath = ModelUtils.GetMutableString((byte[] buffer, ref uint size) => RMSDK_API.partition_getPartitionType(partitionHandle, buffer, ref size));
+                String partitionType = ModelUtils.GetMutableString((byte[] buffer, ref uint size) => RMSDK_API.partition_getPartitionType(partitionHandle, buffer, ref size));
                 String rootUrl = ModelUtils.GetMutableString((byte[] buffer, ref uint size) => RMSDK_API.partition_getRootURL(partitionHandle, buffer, ref size));
                 if (devName == "")
                 {
